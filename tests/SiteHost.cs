@@ -41,6 +41,9 @@ namespace captcha.Tests
 			return null;
 		}
 
+		/// <summary>Hides the page's captcha from its Load on, as a page that does not need it would.</summary>
+		public bool HideCaptcha;
+
 		public string SessionCode
 		{
 			get { return items["CAPTCHAimg"] as string; }
@@ -54,13 +57,16 @@ namespace captcha.Tests
 		public byte[] Run(string path, string form, bool withSession, out string headers)
 		{
 			Request request = new Request(path.TrimStart('/'), form);
-			HttpContext context = new HttpContext(request);
+			HttpContext context = HttpContext.Current = new HttpContext(request);
 			if (withSession)
 				SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("test", items,
 					new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
 			IHttpHandler handler = path.EndsWith(".axd")
 				? new CaptchaHttpHandler()
 				: PageParser.GetCompiledPageInstance(path, context.Server.MapPath(path), context);
+			Page page = handler as Page;
+			if (page != null && HideCaptcha)
+				page.Load += delegate { page.FindControl("CaptchaControl1").Visible = false; };
 			handler.ProcessRequest(context);
 			context.Response.Flush();
 			headers = request.Headers.ToString();

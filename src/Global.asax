@@ -1,0 +1,1 @@
+<%@ Application Inherits="captcha.Global" Language="C#" %>
