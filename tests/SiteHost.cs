@@ -16,12 +16,21 @@ namespace captcha.Tests
 	{
 		private SessionStateItemCollection items = new SessionStateItemCollection();
 
+		/// <summary>The repository: the nearest folder above the tests' output that holds src/captcha.csproj.</summary>
+		public static string Root
+		{
+			get
+			{
+				string root = AppDomain.CurrentDomain.BaseDirectory;
+				while (!File.Exists(Path.Combine(root, "src", "captcha.csproj")))
+					root = Path.GetDirectoryName(root.TrimEnd('/'));
+				return root;
+			}
+		}
+
 		public static SiteHost Start()
 		{
-			string src = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(src, "src", "captcha.csproj")))
-				src = Path.GetDirectoryName(src.TrimEnd('/'));
-			src = Path.Combine(src, "src");
+			string src = Path.Combine(Root, "src");
 			string site = Path.Combine(Path.GetTempPath(), "captcha-site-" + Guid.NewGuid().ToString("N"));
 			foreach (string file in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
 			{

@@ -15,21 +15,26 @@ namespace captcha.Tests
 			return Encoding.UTF8.GetString(host.Run("/PWebForm1.aspx", null, true, out headers));
 		}
 
-		/// <summary>Posts the page's hidden fields back with the given fields.</summary>
-		private string Post(string page, string fields)
+		/// <summary>The form body of a postback: the given fields and the page's hidden fields.</summary>
+		internal static string PostBack(string page, string fields)
 		{
 			StringBuilder form = new StringBuilder(fields);
 			foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
 				form.Append("&" + hidden.Groups[1].Value + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(hidden.Groups[2].Value)));
+			return form.ToString();
+		}
+
+		private string Post(string page, string fields)
+		{
 			string headers;
-			return Encoding.UTF8.GetString(host.Run("/PWebForm1.aspx", form.ToString(), true, out headers));
+			return Encoding.UTF8.GetString(host.Run("/PWebForm1.aspx", PostBack(page, fields), true, out headers));
 		}
 
 		private const string Secret = "id=\"dSecret\"";
-		private const string CaptchaMessage = "Zadaný kód nesúhlasí s obrázkom.";
+		internal const string CaptchaMessage = "Zadaný kód nesúhlasí s obrázkom.";
 		private const string NameMessage = "Zadaj meno.";
 
-		private static string Fields(string name, string code, string button)
+		internal static string Fields(string name, string code, string button)
 		{
 			return "itName=" + name + "&CaptchaControl1%24input=" + code + "&" + button;
 		}
