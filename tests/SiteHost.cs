@@ -45,11 +45,6 @@ namespace captcha.Tests
 			return (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
 		}
 
-		public override object InitializeLifetimeService()
-		{
-			return null;
-		}
-
 		/// <summary>Hides the page's captcha from its Load on, as a page that does not need it would.</summary>
 		public bool HideCaptcha;
 
