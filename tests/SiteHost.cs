@@ -28,10 +28,13 @@ namespace captcha.Tests
 			}
 		}
 
-		public static SiteHost Start()
+		/// <summary>The site's copy, made once a run: src/ without obj/, and this assembly in its bin/.</summary>
+		private static readonly Lazy<string> Site = new Lazy<string>(delegate
 		{
 			string src = Path.Combine(Root, "src");
-			string site = Path.Combine(Path.GetTempPath(), "captcha-site-" + Guid.NewGuid().ToString("N"));
+			string site = Path.Combine(Path.GetTempPath(), "captcha-site");
+			if (Directory.Exists(site))
+				Directory.Delete(site, true);
 			foreach (string file in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
 			{
 				string target = site + file.Substring(src.Length);
@@ -42,7 +45,12 @@ namespace captcha.Tests
 			}
 			string assembly = typeof(SiteHost).Assembly.Location;
 			File.Copy(assembly, Path.Combine(site, "bin", Path.GetFileName(assembly)));
-			return (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site);
+			return site;
+		});
+
+		public static SiteHost Start()
+		{
+			return (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", Site.Value);
 		}
 
 		/// <summary>Hides the page's captcha from its Load on, as a page that does not need it would.</summary>
