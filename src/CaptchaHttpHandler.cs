@@ -23,6 +23,7 @@ namespace captcha
 
 		private string familyName;
 		private System.Random random = new Random();
+		private static readonly object drawLock = new object();
 
 		public bool IsReusable
 		{
@@ -48,6 +49,9 @@ namespace captcha
             Bitmap objBMP = new System.Drawing.Bitmap(DEFAULT_WIDTH, DEFAULT_HEIGHT, PixelFormat.Format32bppRgb);
             // The handler only reads the session. Reading must follow the page render that stored
             // the code.
+            // Requests draw one at a time: a reusable instance serves many at once, and its cached
+            // brush, font and Random, like Mono's libgdiplus, are not safe to use from several threads.
+            lock (drawLock)
             using (Graphics objGraphics = Graphics.FromImage(objBMP))
             {
                 objGraphics.FillRectangle(this.UsedBrush, this.UsedRectangle);
@@ -79,6 +83,10 @@ namespace captcha
                 // write text onto image
                 HatchBrush hatchBrush = new HatchBrush(HatchStyle.LargeConfetti, Color.LightGray, Color.DarkGray);
                 objGraphics.FillPath(hatchBrush, graphicsPath);
+                hatchBrush.Dispose();
+                matrix.Dispose();
+                graphicsPath.Dispose();
+                format.Dispose();
             }
  
             // adding the headers to the http response instructs the browser
@@ -88,6 +96,7 @@ namespace captcha
             context.Response.Cache.SetCacheability(System.Web.HttpCacheability.NoCache);
             // and then save the jpg image to the output stream
             objBMP.Save(context.Response.OutputStream, ImageFormat.Jpeg);
+            objBMP.Dispose();
         }
 
         private Font _usedFont = null;

@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace captcha.Tests
@@ -18,16 +20,24 @@ namespace captcha.Tests
 			Process start = Process.Start(new ProcessStartInfo("bash", "start") { WorkingDirectory = SiteHost.Root, UseShellExecute = false });
 			try
 			{
-				HttpClient client = new HttpClient { Timeout = TimeSpan.FromMinutes(1) };
-				string page = null;
-				for (DateTime end = DateTime.Now.AddMinutes(10); page == null && DateTime.Now < end && !start.HasExited; Thread.Sleep(1000))
-					try { page = client.GetStringAsync(Site + "PWebForm1.aspx").Result; }
-					catch (AggregateException) { }
-				Assert.Contains("<img src=\"/captchaimage.axd\"", page);
+				for (DateTime end = DateTime.Now.AddMinutes(10); DateTime.Now < end && !start.HasExited; Thread.Sleep(1000))
+					try { new TcpClient("127.0.0.1", 9000).Close(); break; }
+					catch (SocketException) { }
 
-				HttpResponseMessage image = client.GetAsync(Site + "captchaimage.axd").Result;
-				Assert.Equal("image/jpeg", image.Content.Headers.ContentType.MediaType);
-				Assert.Equal(0xD8FF, BitConverter.ToUInt16(image.Content.ReadAsByteArrayAsync().Result, 0));
+				// The first requests are 48 images at once: drawn together, they crashed the server.
+				ServicePointManager.DefaultConnectionLimit = 48;
+				HttpClient client = new HttpClient { Timeout = TimeSpan.FromMinutes(1) };
+				Task<HttpResponseMessage>[] images = new Task<HttpResponseMessage>[48];
+				for (int i = 0; i < images.Length; i++)
+					images[i] = client.GetAsync(Site + "captchaimage.axd");
+				foreach (Task<HttpResponseMessage> image in images)
+				{
+					Assert.Equal("image/jpeg", image.Result.Content.Headers.ContentType.MediaType);
+					Assert.Equal(0xD8FF, BitConverter.ToUInt16(image.Result.Content.ReadAsByteArrayAsync().Result, 0));
+				}
+
+				string page = client.GetStringAsync(Site + "PWebForm1.aspx").Result;
+				Assert.Contains("<img src=\"/captchaimage.axd\"", page);
 
 				StringContent form = new StringContent(WebForm1Tests.PostBack(page, WebForm1Tests.Fields("Jano", "", "bOK=OK")),
 					Encoding.UTF8, "application/x-www-form-urlencoded");
