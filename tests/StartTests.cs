@@ -25,9 +25,9 @@ namespace captcha.Tests
 					catch (SocketException) { }
 
 				// The first requests are 48 images at once: drawn together, they crashed the server.
-				ServicePointManager.DefaultConnectionLimit = 48;
-				HttpClient client = new HttpClient { Timeout = TimeSpan.FromMinutes(1) };
 				Task<HttpResponseMessage>[] images = new Task<HttpResponseMessage>[48];
+				ServicePointManager.DefaultConnectionLimit = images.Length;
+				HttpClient client = new HttpClient { Timeout = TimeSpan.FromMinutes(1) };
 				for (int i = 0; i < images.Length; i++)
 					images[i] = client.GetAsync(Site + "captchaimage.axd");
 				foreach (Task<HttpResponseMessage> image in images)
