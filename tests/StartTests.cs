@@ -21,7 +21,7 @@ namespace captcha.Tests
 			try
 			{
 				for (DateTime end = DateTime.Now.AddMinutes(10); DateTime.Now < end && !start.HasExited; Thread.Sleep(1000))
-					try { new TcpClient("127.0.0.1", 9000).Close(); break; }
+					try { new TcpClient("127.0.0.1", 9000).Close(); new TcpClient("127.0.0.1", 8080).Close(); break; }
 					catch (SocketException) { }
 
 				// The first requests are 48 images at once: drawn together, they crashed the server.
